@@ -202,6 +202,9 @@ namespace ShisenCS {
         /// starts the game clock. field must already be allocated.
         /// </summary>
         public void newGame() {
+            // The clock of the last deal stops before the new one starts.
+            if (idTimer3 != null)
+                idTimer3.Dispose();
             this.Terminate = false;
             this.clearMark();
             this.mark_x = -1;
