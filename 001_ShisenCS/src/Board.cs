@@ -1683,7 +1683,7 @@ namespace ShisenCS {
             attract_flag = b;
         }  // setAttractFlag
 
-        private void setShuffle(int newvalue) {
+        public void setShuffle(int newvalue) {
             _shuffle = newvalue;
         }  // setShuffle
 
