@@ -321,6 +321,11 @@ namespace ShisenCS {
             if (Properties.Settings.Default.level == 2)
                 this.noDouble();
 
+            // Every cell starts with an ordinal equal to its index. The ordinal follows a tile's
+            // cube when gravity, fall or attraction moves it, and myCubes is indexed by it.
+            for (x = 0; x < bd_num; x++)
+                field[x].tileOrdinal = x;
+
             // The unsovableGame setting decides whether the solvability pass runs; when it is
             // false the board is played as dealt and the clock starts here.
             this._solvable_flag = Properties.Settings.Default.unsovableGame;
@@ -421,11 +426,6 @@ namespace ShisenCS {
             for (y = 0; y < kind; y++) {
                 Board.field[y] = field2[y];
             }
-            // Every cell starts with an ordinal equal to its index. The ordinal follows a tile's
-            // cube when gravity, fall or attraction moves it, and myCubes is indexed by it.
-            for (x = 0; x < bd_num; x++)
-                field[x].tileOrdinal = x;
-
             this.clearStarttime();
             idTimer3 = new System.Threading.Timer(
                             new System.Threading.TimerCallback(updateGameDuration),
