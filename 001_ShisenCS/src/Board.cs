@@ -2177,9 +2177,9 @@ namespace ShisenCS {
             lnk.y2 = y;
             lnk.tile = first;
             if (this.findPath(lnk)) {
-                // myThread is used as a ring. The index restarts before reaching the cell count,
-                // so it stays inside the array the constructor sized.
-                if (myThreadCtr == (x_tiles() * y_tiles() - 2))
+                // myThread is used as a ring. The index restarts before reaching the array's
+                // length, which the constructor set for the board size of that time.
+                if (myThreadCtr >= myThread.Length - 2)
                     myThreadCtr = 0;
                 myThread[myThreadCtr] = new Thread(new ParameterizedThreadStart(this.markedLinkThread));
                 myThread[myThreadCtr++].Start(lnk);
@@ -2355,7 +2355,7 @@ namespace ShisenCS {
                 this.updateField(lnk.x1, lnk.y1);
                 this.updateField(lnk.x2, lnk.y2);
 
-                if (myThreadCtr == (x_tiles() * y_tiles() - 2))
+                if (myThreadCtr >= myThread.Length - 2)
                     myThreadCtr = 0;
                 this.delay = 0;
                 myThread[myThreadCtr] = new Thread(new ParameterizedThreadStart(this.markedLinkThread2));
@@ -2435,7 +2435,7 @@ namespace ShisenCS {
                 this.updateField(lnk.x1, lnk.y1);
                 this.updateField(lnk.x2, lnk.y2);
 
-                if (myThreadCtr == (x_tiles() * y_tiles() - 2))
+                if (myThreadCtr >= myThread.Length - 2)
                     myThreadCtr = 0;
 
                 myThread[myThreadCtr] = new Thread(new ParameterizedThreadStart(this.markedLinkThread2));
