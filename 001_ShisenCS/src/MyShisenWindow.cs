@@ -45,8 +45,8 @@ namespace ShisenCS
         private ToolStripMenuItem[] speedItems;
         private ToolStripMenuItem[] levelItems;
         private ToolStripMenuItem[] modeItems;
-        private ToolStripMenuItem pauseItem, mouseKeyboardItem, unsolvableItem, suppress3DItem,
-                                  animatedLinkItem, suppressBeepItem;
+        private ToolStripMenuItem pauseItem;
+        private List<ToolStripMenuItem> optionItems = new List<ToolStripMenuItem>();
         private List<ToolStripMenuItem> tileSetItems = new List<ToolStripMenuItem>();
 
         public class HighScore {
@@ -142,28 +142,7 @@ namespace ShisenCS
                 item(184, (s, e) => gameMode(1), Keys.Control | Keys.G),
                 item(185, (s, e) => gameMode(2), Keys.Control | Keys.F),
                 item(186, (s, e) => gameMode(3), Keys.Control | Keys.T) };
-            mouseKeyboardItem = item(162, (s, e) => {
-                Properties.Settings.Default.mouseKeyboard = !Properties.Settings.Default.mouseKeyboard;
-                myTile.showDisCurs(Properties.Settings.Default.mouseKeyboard);
-                checkMenuItem();
-            });
-            unsolvableItem = item(179, (s, e) => {
-                Properties.Settings.Default.unsovableGame = !Properties.Settings.Default.unsovableGame;
-                checkMenuItem();
-            });
-            suppress3DItem = item(180, (s, e) => {
-                Properties.Settings.Default.suppress3D = !Properties.Settings.Default.suppress3D;
-                myTile.switchCamera();
-                checkMenuItem();
-            });
-            animatedLinkItem = item(181, (s, e) => {
-                Properties.Settings.Default.animatedLinks = !Properties.Settings.Default.animatedLinks;
-                checkMenuItem();
-            });
-            suppressBeepItem = item(182, (s, e) => {
-                Properties.Settings.Default.suppressBeep = !Properties.Settings.Default.suppressBeep;
-                checkMenuItem();
-            });
+            optionItems.Clear();
 
             menuStrip.Items.Add(menu(140,
                 item(141, loadGame_Click),
@@ -180,14 +159,14 @@ namespace ShisenCS
                 item(156, solvable_Click, Keys.Control | Keys.I),
                 item(159, demo_Click)));
             menuStrip.Items.Add(menu(160,
-                menu(161, mouseKeyboardItem),
+                menu(161, option(162, "mouseKeyboard", () => myTile.showDisCurs(Properties.Settings.Default.mouseKeyboard))),
                 menu(163, sizeItems),
                 menu(169, speedItems),
                 menu(175, levelItems),
-                unsolvableItem,
-                suppress3DItem,
-                animatedLinkItem,
-                suppressBeepItem,
+                option(179, "unsovableGame", null),
+                option(180, "suppress3D", () => myTile.switchCamera()),
+                option(181, "animatedLinks", null),
+                option(182, "suppressBeep", null),
                 modeItems[0],
                 modeItems[1],
                 modeItems[2]));
@@ -206,6 +185,21 @@ namespace ShisenCS
             if (nlsON)
                 menuStrip.Items.Add(languageMenu());
             checkMenuItem();
+        }
+
+        /// <summary>
+        /// An item that turns a bool setting on and off; its Tag names the setting.
+        /// </summary>
+        private ToolStripMenuItem option(int ordinal, string setting, Action changed) {
+            ToolStripMenuItem it = item(ordinal, (s, e) => {
+                Properties.Settings.Default[setting] = !(bool)Properties.Settings.Default[setting];
+                if (changed != null)
+                    changed();
+                checkMenuItem();
+            });
+            it.Tag = setting;
+            optionItems.Add(it);
+            return it;
         }
 
         private void addTileSet(ToolStripMenuItem tileSets, string name) {
@@ -282,11 +276,8 @@ namespace ShisenCS
             for (int i = 0; i < tileSetItems.Count; i++)
                 tileSetItems[i].Checked = s.tileSetOrdinal == i + 1;
             pauseItem.Checked = Paused;
-            mouseKeyboardItem.Checked = s.mouseKeyboard;
-            unsolvableItem.Checked = s.unsovableGame;
-            suppress3DItem.Checked = s.suppress3D;
-            animatedLinkItem.Checked = s.animatedLinks;
-            suppressBeepItem.Checked = s.suppressBeep;
+            foreach (ToolStripMenuItem it in optionItems)
+                it.Checked = (bool)s[(string)it.Tag];
         }
 
         public void markError() {
