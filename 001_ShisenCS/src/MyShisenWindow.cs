@@ -178,8 +178,9 @@ namespace ShisenCS
             addTileSet(tileSets, text(190));
             for (int i = 1; i <= numberOfBitmaps; i++)
                 addTileSet(tileSets, text(190 + i));
-            for (int i = 1, n = IsExternalTS(); i <= n; i++)
-                addTileSet(tileSets, ManageTilesetDlg.GetExternalTSdata(i).Name);
+            ExternalTileSet external;
+            for (int i = 1; (external = ManageTilesetDlg.GetExternalTSdata(i)) != null; i++)
+                addTileSet(tileSets, external.Name);
             menuStrip.Items.Add(tileSets);
 
             if (nlsON)
