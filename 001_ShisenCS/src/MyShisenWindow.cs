@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
 using ShisenDLL;
@@ -287,12 +288,14 @@ namespace ShisenCS
         }
 
         /// <summary>
-        /// Board calls it when no pair is left: the clock stops, and a cleared board is answered
-        /// with the time and the score, a stuck one with the way back through undo and redo.
+        /// Board calls it when no pair is left: a cleared board stops the clock, shows its final
+        /// status and is answered with the time and the score; a stuck one keeps the clock running
+        /// and is answered with the way back through undo and redo.
         /// </summary>
         public void EndOfGame() {
-            myBoard.idTimer3.Dispose();
             if (myBoard.tilesLeft() == 0) {
+                myBoard.idTimer3.Change(Timeout.Infinite, Timeout.Infinite);
+                myBoard.updateScore();
                 HighScore hs = new HighScore();
                 hs.seconds = myBoard.getTimeForGame();
                 MessageBox.Show(this, text(90) + "\n"
@@ -428,8 +431,10 @@ namespace ShisenCS
                     return;
                 using (FileStream fs = new FileStream(dlg.FileName, FileMode.Open, FileAccess.Read)) {
                     if (myBoard.LoadBoard(fs) == 0) {
-                        // The mode, speed and level read from the file apply to the board too.
+                        // The mode, speed and level read from the file apply to the board too,
+                        // and the clock runs on from the loaded time, even after an ended game.
                         applySettings();
+                        myBoard.idTimer3.Change(0, 1000);
                     } else if (myBoard.LoadGame) {
                         // LoadBoard stopped after it had begun to replace the board: a new game
                         // at the size it set replaces the half-loaded one; a width of 0 makes
