@@ -122,13 +122,15 @@ namespace ShisenCS
         /// </summary>
         private void buildMenu() {
             menuStrip.Items.Clear();
-            undoItem = item(147, (s, e) => myBoard.undo(), Keys.Control | Keys.X);
-            redoItem = item(148, (s, e) => myBoard.redo(), Keys.Control | Keys.R);
+            undoItem = item(147, unlessPaused((s, e) => myBoard.undo()), Keys.Control | Keys.X);
+            redoItem = item(148, unlessPaused((s, e) => myBoard.redo()), Keys.Control | Keys.R);
             pauseItem = item(154, pauseStripMenuItem_Click, Keys.Control | Keys.P);
             sizeItems = new ToolStripMenuItem[] {
-                item(164, x6ToolStripMenuItem_Click), item(165, x8ToolStripMenuItem_Click),
-                item(166, x12ToolStripMenuItem_Click), item(167, x14ToolStripMenuItem_Click),
-                item(168, x16ToolStripMenuItem_Click) };
+                item(164, unlessPaused(x6ToolStripMenuItem_Click)),
+                item(165, unlessPaused(x8ToolStripMenuItem_Click)),
+                item(166, unlessPaused(x12ToolStripMenuItem_Click)),
+                item(167, unlessPaused(x14ToolStripMenuItem_Click)),
+                item(168, unlessPaused(x16ToolStripMenuItem_Click)) };
             speedItems = new ToolStripMenuItem[5];
             for (int i = 0; i < 5; i++) {
                 int speed = i + 1;
@@ -140,25 +142,25 @@ namespace ShisenCS
                 levelItems[i] = item(176 + i, (s, e) => { Properties.Settings.Default.level = level; applySettings(); checkMenuItem(); });
             }
             modeItems = new ToolStripMenuItem[] {
-                item(184, (s, e) => gameMode(1), Keys.Control | Keys.G),
-                item(185, (s, e) => gameMode(2), Keys.Control | Keys.F),
-                item(186, (s, e) => gameMode(3), Keys.Control | Keys.T) };
+                item(184, unlessPaused((s, e) => gameMode(1)), Keys.Control | Keys.G),
+                item(185, unlessPaused((s, e) => gameMode(2)), Keys.Control | Keys.F),
+                item(186, unlessPaused((s, e) => gameMode(3)), Keys.Control | Keys.T) };
             optionItems.Clear();
 
             menuStrip.Items.Add(menu(140,
-                item(141, loadGame_Click),
-                item(142, saveGame_Click),
+                item(141, unlessPaused(loadGame_Click)),
+                item(142, unlessPaused(saveGame_Click)),
                 item(145, (s, e) => Close())));
             menuStrip.Items.Add(menu(146,
                 undoItem,
                 redoItem,
-                item(149, (s, e) => myBoard.getHint_R(), Keys.Control | Keys.H),
-                item(150, (s, e) => myBoard.getHint_A(), Keys.Control | Keys.A),
-                item(151, newGame_Click, Keys.Control | Keys.N),
+                item(149, unlessPaused((s, e) => myBoard.getHint_R()), Keys.Control | Keys.H),
+                item(150, unlessPaused((s, e) => myBoard.getHint_A()), Keys.Control | Keys.A),
+                item(151, unlessPaused(newGame_Click), Keys.Control | Keys.N),
                 pauseItem,
                 item(155, fullScreen_Click, Keys.F11),
                 item(156, solvable_Click, Keys.Control | Keys.I),
-                item(159, demo_Click)));
+                item(159, unlessPaused(demo_Click))));
             menuStrip.Items.Add(menu(160,
                 menu(161, option(162, "mouseKeyboard", () => myTile.showDisCurs(Properties.Settings.Default.mouseKeyboard))),
                 menu(163, sizeItems),
@@ -187,6 +189,19 @@ namespace ShisenCS
             if (nlsON)
                 menuStrip.Items.Add(languageMenu());
             checkMenuItem();
+        }
+
+        /// <summary>
+        /// The handler of an item that would act on the hidden board: while the game is paused it
+        /// only tells how to resume.
+        /// </summary>
+        private EventHandler unlessPaused(EventHandler click) {
+            return (s, e) => {
+                if (Paused)
+                    MessageBox.Show(this, text(70) + "\n" + text(71), text(239));
+                else
+                    click(s, e);
+            };
         }
 
         /// <summary>
