@@ -1725,8 +1725,8 @@ namespace ShisenCS {
         /// true and ChangeTile is not set. ChangeTile is then cleared and a new game starts.
         /// </summary>
         public void setSize(int x, int y, bool ChangeGeometry) {
-            DisCurs.x = _x_tiles / 2;
-            DisCurs.y = _y_tiles / 2;
+            DisCurs.x = x / 2;
+            DisCurs.y = y / 2;
 
             if (!MyShisenWindow.ChangeTile && x == x_tiles() && y == y_tiles() && Board.field != null) {
                 return;
