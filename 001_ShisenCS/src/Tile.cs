@@ -953,10 +953,13 @@ namespace ShisenCS
 
         /// <summary>
         /// Puts back the white ambient colour on the front face, undoing the green set in
-        /// OnFallColorTileInGreen.
+        /// OnFallColorTileInGreen. A restore timer of a larger board that changeSize has replaced
+        /// may name a cube that no longer exists; it is passed over.
         /// </summary>
         private void updateColor(int tn)
         {
+            if (tn >= myCubes.Length)
+                return;
             DiffuseMaterial cube1Material = new DiffuseMaterial(brush[myCubes[tn].tile - 1]);
             cube1Material.AmbientColor = Color.FromArgb((byte)255, 255, 255, 255);
             myCubes[tn].side2.Material = cube1Material;
