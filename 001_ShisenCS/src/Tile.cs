@@ -1027,6 +1027,9 @@ namespace ShisenCS
             return ShisenTS.TileSet.tileY[Ordinal];
         }
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         public void createBrush(int tilesetOrdinal)
         {
             int tileWidth, tileHeight;
@@ -1069,6 +1072,7 @@ namespace ShisenCS
                         string strTileSetFilename = MyShisenWindow.NeweTS.FileName;
                         System.Drawing.Image temptilesetimage = System.Drawing.Image.FromFile(strTileSetFilename);
                         resourceBitmap = new Bitmap(temptilesetimage);
+                        temptilesetimage.Dispose();
                     }
                     else
                     {
@@ -1096,6 +1100,7 @@ namespace ShisenCS
                 string strTileSetFilename = MyShisenWindow.NeweTS.FileName;
                 System.Drawing.Image temptilesetimage = System.Drawing.Image.FromFile(strTileSetFilename);
                 resourceBitmap = new Bitmap(temptilesetimage);
+                temptilesetimage.Dispose();
             }
             else
             {
@@ -1108,7 +1113,7 @@ namespace ShisenCS
             }
 
 
-            // GetHbitmap creates a GDI handle that the shown code never releases.
+            // GetHbitmap creates a GDI handle; it is deleted once the bitmap source has copied it.
             IntPtr ip = resourceBitmap.GetHbitmap();  // get bitmap from resources
             System.Windows.Int32Rect sourceRect = new System.Windows.Int32Rect(0, 0, resourceBitmap.Width, resourceBitmap.Height);
 
@@ -1118,6 +1123,7 @@ namespace ShisenCS
             // 1 starts at x = 1 + 2 + 96 = 99, y = 1 + 60 = 61.
             bi = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(ip, IntPtr.Zero, sourceRect,
                 System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            DeleteObject(ip);
 
 
             // cut the tile set bitmap into the single tile faces
