@@ -652,8 +652,8 @@ namespace ShisenCS
             }
             else if (MyShisenWindow.tsON)
             {
-                // Ordinals past the built-in bitmaps are external sets; in that branch the side
-                // brushes are not assigned here.
+                // Ordinals past the built-in bitmaps are external sets, numbered from 1 after
+                // them; one colour serves both sides, as in createBrush.
                 if (tsOrdinal < MyShisenWindow.numberOfBitmaps + 1)
                 {
                     myLeftBrush = getLeftBrush(tsOrdinal);
@@ -662,7 +662,9 @@ namespace ShisenCS
                 else
                 {
                     // get data from .INI file instead
-                    ManageTilesetDlg.GetExternalTSdata(tsOrdinal);
+                    int RightColor = ManageTilesetDlg.GetExternalTSdata(tsOrdinal - MyShisenWindow.numberOfBitmaps).RightColor;
+                    myLeftBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)(RightColor >> 16), (byte)(RightColor >> 8), (byte)RightColor));
+                    myBottomBrush = myLeftBrush;
                 }
             }
             else
