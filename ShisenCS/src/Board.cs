@@ -1090,13 +1090,13 @@ namespace ShisenCS {
                                                  (y * x_tiles() + x));
         }  // upDateField
 
-        // (nextPrimeDelegate2(moveStr mov);)
+        // (MoveDelegate(moveStr mov);)
         public void moveTile2(moveStr mov) {
             MyShisenWindow.myTile.moveTile(mov.toX, mov.toY, mov.tileOrdinal, mov.nx);
             this.setFieldOrdinal(mov.toX, mov.toY, mov.tileOrdinal);
         }
 
-        // (nextPrimeDelegate2(moveStr mov);)
+        // (MoveDelegate(moveStr mov);)
         public void moveTileGreen2(moveStr mov) {
             MyShisenWindow.myTile.moveTileGreen(mov.toX, mov.toY, mov.tileOrdinal, mov.nx);
             this.setFieldOrdinal(mov.toX, mov.toY, mov.tileOrdinal);
@@ -1141,7 +1141,7 @@ namespace ShisenCS {
                                     this.setFieldOrdinal(col, y2, this.getOrdinal(col, y1));
                                 } catch {
                                     MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send,
-                                                                                (nextPrimeDelegate2)moveTile2, new moveStr(col, y2, this.getOrdinal(col, y1), x_tiles()));
+                                                                                (MoveDelegate)moveTile2, new moveStr(col, y2, this.getOrdinal(col, y1), x_tiles()));
                                 }
                             };
                         }
@@ -1188,7 +1188,7 @@ namespace ShisenCS {
                                         this.setFieldOrdinal(col2, y2, this.getOrdinal(col2, y1));
                                     } catch {
                                         MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send,
-                                                                                     (nextPrimeDelegate2)moveTile2, new moveStr(col2, y2, this.getOrdinal(col2, y1), x_tiles()));
+                                                                                     (MoveDelegate)moveTile2, new moveStr(col2, y2, this.getOrdinal(col2, y1), x_tiles()));
                                     }
                                 }
                             }
@@ -1317,7 +1317,7 @@ namespace ShisenCS {
                                             this.setFieldOrdinal(x, (y + 1), this.getOrdinal(x, y));
                                         } catch {
                                             MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send,
-                                                                                        (nextPrimeDelegate2)moveTile2, new moveStr(x, (y + 1), this.getOrdinal(x, y), x_tiles()));
+                                                                                        (MoveDelegate)moveTile2, new moveStr(x, (y + 1), this.getOrdinal(x, y), x_tiles()));
                                         }
                                     }
                                     if (y == 0)
@@ -1342,7 +1342,7 @@ namespace ShisenCS {
                                             this.setFieldOrdinal(x, (y - 1), this.getOrdinal(x, y));
                                         } catch {
                                             MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send,
-                                                                                     (nextPrimeDelegate2)moveTile2, new moveStr(x, (y - 1), this.getOrdinal(x, y), x_tiles()));
+                                                                                     (MoveDelegate)moveTile2, new moveStr(x, (y - 1), this.getOrdinal(x, y), x_tiles()));
                                         }
                                     }
                                     if (y == this.y_tiles() - 1)
@@ -1372,7 +1372,7 @@ namespace ShisenCS {
                                             this.setFieldOrdinal(x + 1, y, this.getOrdinal(x, y));
                                         } catch {
                                             MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send,
-                                                                                         (nextPrimeDelegate2)moveTile2, new moveStr(x + 1, y, this.getOrdinal(x, y), x_tiles()));
+                                                                                         (MoveDelegate)moveTile2, new moveStr(x + 1, y, this.getOrdinal(x, y), x_tiles()));
                                         }
                                     }
                                     if (x == 0)
@@ -1395,7 +1395,7 @@ namespace ShisenCS {
                                             this.setFieldOrdinal(x - 1, y, this.getOrdinal(x, y));
                                         } catch {
                                             MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send,
-                                                                                         (nextPrimeDelegate2)moveTile2, new moveStr(x - 1, y, this.getOrdinal(x, y), x_tiles()));
+                                                                                         (MoveDelegate)moveTile2, new moveStr(x - 1, y, this.getOrdinal(x, y), x_tiles()));
                                         }
 
                                     }
@@ -1552,7 +1552,7 @@ namespace ShisenCS {
                         this.setFieldOrdinal(ToX, ToY, this.getOrdinal(TileX, TileY));
                     } catch {
                         MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send,
-                                                                          (nextPrimeDelegate2)moveTileGreen2, new moveStr(ToX, ToY, this.getOrdinal(TileX, TileY), x_tiles()));
+                                                                          (MoveDelegate)moveTileGreen2, new moveStr(ToX, ToY, this.getOrdinal(TileX, TileY), x_tiles()));
                     }
                 }
                 this.setField(TileX, TileY, this.EMPTY);
@@ -2250,26 +2250,26 @@ namespace ShisenCS {
         /// </summary>
         private void markedLinkThread(Object link) {
             MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send,
-                                                                   (nextPrimeDelegate)markedLink, link);
+                                                                   (LinkDelegate)markedLink, link);
             if (Terminate)
                 Thread.Sleep(this.getDelay() * 2 / 3);
             else
                 Thread.Sleep(this.getDelay());
             MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send,
-                                                                   (nextPrimeDelegate)unMarkLink, link);
+                                                                   (LinkDelegate)unMarkLink, link);
             Thread.Sleep(100);
         }     // this.markedLinkThread
 
-        // (nextPrimeDelegate(Link link);)
+        // (LinkDelegate(Link link);)
         private void markedLink(Link link) {
             this.setMark(link.x1, link.y1, link.tile);
             this.setMark(link.x2, link.y2, link.tile);
             this.drawLink(link);
         }  // markLink
 
-        public delegate void nextPrimeDelegate(Link link);
+        public delegate void LinkDelegate(Link link);
 
-        // (nextPrimeDelegate(Link link);)
+        // (LinkDelegate(Link link);)
         private void unMarkLink(Link link) {
             this.setMark(link.x1, link.y1, 0);
             this.setMark(link.x2, link.y2, 0);
@@ -2291,10 +2291,10 @@ namespace ShisenCS {
         private void markedLinkThread2(Object link) {
             Thread.Sleep(delay);
             MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
-                                                                   (nextPrimeDelegate)drawLink, link);
+                                                                   (LinkDelegate)drawLink, link);
             Thread.Sleep(this.getDelay());
             MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send,
-                                                                   (nextPrimeDelegate)undrawLink, link);
+                                                                   (LinkDelegate)undrawLink, link);
             Thread.Sleep(100);
             Program.myWindow.setStatus2Text(MyShisenWindow.status2Txt);
         }  // markedLinkThread2
@@ -2528,7 +2528,7 @@ namespace ShisenCS {
             // lowers it to 999, and the tick after that deals a new board through the dispatcher.
             if (pauseDemo > 0) {
                 if (pauseDemo == 999) {
-                    MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, (nextPrimeDelegate3)showBoard, true);
+                    MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, (BoolDelegate)showBoard, true);
                     pauseDemo = 0;
                 } else pauseDemo--;
                 return;
@@ -2580,7 +2580,7 @@ namespace ShisenCS {
                             this.getOrdinal(lnk.x2, lnk.y2));
                     } catch {
                         MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send,
-                                                                     (nextPrimeDelegate)removeTile, lnk);
+                                                                     (LinkDelegate)removeTile, lnk);
                     }
                 }
                 this.gravity(lnk.x1, lnk.x2, true);
@@ -2589,7 +2589,7 @@ namespace ShisenCS {
                 if (this.attractFlag()) {
                     // Attraction is posted to the dispatcher rather than run on this timer thread.
                     MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send,
-                                                                 (nextPrimeDelegate3)attraction, false);
+                                                                 (BoolDelegate)attraction, false);
                 }
                 this.clearLinkPath(lnk);
             } else {
@@ -2603,11 +2603,11 @@ namespace ShisenCS {
 
       #endregion
 
-        public delegate void nextPrimeDelegate3(bool show);
+        public delegate void BoolDelegate(bool show);
 
-        public delegate void nextPrimeDelegate2(moveStr mov);
+        public delegate void MoveDelegate(moveStr mov);
 
-        public delegate void nextPrimeDelegate4();
+        public delegate void NoArgDelegate();
 
         /// <summary>
         /// t is the tile kind, m the mark and tileOrdinal the index into myCubes.

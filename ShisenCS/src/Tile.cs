@@ -74,8 +74,6 @@ namespace ShisenCS
         System.Threading.Timer[] myRestoreTimer;
         private static int myTimerCtr;
         
-        // make these structs public, not private
-        // 
         public struct moveStr
         {
             public int toX;
@@ -84,7 +82,7 @@ namespace ShisenCS
             public int nx;
         }
         
-        public delegate void nextPrimeDelegate(int tn);
+        public delegate void CubeDelegate(int tn);
 
         public Tile(int nx, int ny) {
             InitializeComponent(nx, ny, true);
@@ -200,38 +198,38 @@ namespace ShisenCS
             // the field of view is found by trial and error, because
             // we don't know exactly where the left-most tile will be projected.
 
-            double wFire;
+            double halfWidth;
             // Wider boards get more margin columns; sizes outside the listed ones use the widest
             // margin.
             switch (nx)
             {
                 case 14: // small
-                    wFire = (nx + 2) * x;
+                    halfWidth = (nx + 2) * x;
                     break;
                 case 18 :  // medium (standard)
-                    wFire = (nx + 3) * x;
+                    halfWidth = (nx + 3) * x;
                     break;
                 case 24: // head
-                    wFire = (nx + 4) * x;
+                    halfWidth = (nx + 4) * x;
                     break;
                 case 26: // head2
-                    wFire = (nx + 5) * x;
+                    halfWidth = (nx + 5) * x;
                     break;
                 case 30: // good
-                    wFire = (nx + 6) * x;
+                    halfWidth = (nx + 6) * x;
                     break;
                 default:
                     // will go past right edge
-                    wFire = (nx + 6) * x;
+                    halfWidth = (nx + 6) * x;
                     break;
             }
 
             // Half the wanted view width divided by the camera distance gives the tangent of half
-            // the field of view. Example: nx = 18 gives wFire = 21 * 0.310 = 6.51, tan = 0.434,
+            // the field of view. Example: nx = 18 gives halfWidth = 21 * 0.310 = 6.51, tan = 0.434,
             // field of view about 47 degrees.
-            double tanFire = wFire / myPCamera.Position.Z;
+            double tanHalfAngle = halfWidth / myPCamera.Position.Z;
 
-                myPCamera.FieldOfView = Math.Atan(tanFire) * 2.0 * 180.0 / Math.PI;
+                myPCamera.FieldOfView = Math.Atan(tanHalfAngle) * 2.0 * 180.0 / Math.PI;
 
                 // for an orthographic camera
                 myOCamera.FarPlaneDistance = 29.00;
@@ -242,7 +240,7 @@ namespace ShisenCS
                 // The orthographic width reuses the perspective angle in degrees scaled by 1/3.5,
                 // so both cameras frame roughly the same area. Example: 47 / 3.5 gives a width of
                 // about 13.4.
-                myOCamera.Width = Math.Atan(tanFire) * 2.0 * 180.0 / Math.PI / 3.5;
+                myOCamera.Width = Math.Atan(tanHalfAngle) * 2.0 * 180.0 / Math.PI / 3.5;
 
 
                 myDLight.Color = Colors.White;
@@ -898,7 +896,7 @@ namespace ShisenCS
             return Convert.ToInt32((offsetX + nx * x - x) / (2 * x + x / 80));
         }
 
-        private int getRowlFromOffset(int Ordinal)
+        private int getRowFromOffset(int Ordinal)
         {
             double offsetY = myCubes[Ordinal].group.Transform.Value.OffsetY;
             // Inverse of offsetY, rounded to the nearest row.
@@ -907,7 +905,7 @@ namespace ShisenCS
 
         private int getPositionFromOffset(int Ordinal)
         {
-            return getRowlFromOffset(Ordinal) * nx + getColFromOffset(Ordinal);
+            return getRowFromOffset(Ordinal) * nx + getColFromOffset(Ordinal);
         }
 
         /// <summary>
@@ -948,7 +946,7 @@ namespace ShisenCS
             catch
             {
                 this.Dispatcher.BeginInvoke(DispatcherPriority.Background,
-                    new nextPrimeDelegate(updateColor), (int)tn);
+                    new CubeDelegate(updateColor), tn);
             }
 
         }
