@@ -1764,25 +1764,20 @@ namespace ShisenCS {
         /// its characters. LoadBoard reads in the same order.
         /// </summary>
         public void SaveBoard(FileStream fs) {
-            int intTmp; // int
-            intTmp = 201;   // File Identifier
-            writeInt(fs, intTmp);
-            var u = x_tiles() * y_tiles();
-            writeInt(fs, u);
+            writeInt(fs, 201);   // File Identifier
+            var cellCount = x_tiles() * y_tiles();
+            writeInt(fs, cellCount);
 
-            intTmp = 2;     // Load board.
-            writeInt(fs, intTmp);
-            for (var t = 0; t < u; t++) {
+            writeInt(fs, 2);     // Load board.
+            for (var t = 0; t < cellCount; t++) {
                 writeInt(fs, Board.field[t].t);   // Picture # of tile
                 writeInt(fs, Board.field[t].tileOrdinal);
                 writeInt(fs, MyShisenWindow.myTile.myCubes[t].tile);  // gets reloaded into myTile again when loaded
                 writeInt(fs, MyShisenWindow.myTile.myCubes[t].placement); // gets reloaded into myTile again when loaded
                 writeInt(fs, (int)MyShisenWindow.myTile.myCubes[t].group.Transform.Value.OffsetZ);
             }
-            intTmp = 3;
-            writeInt(fs, intTmp);
-            intTmp = _undo.count();
-            writeInt(fs, intTmp);
+            writeInt(fs, 3);
+            writeInt(fs, _undo.count());
 
             for (var t = 0; t < _undo.count(); t++) {
                 // take removes the entry, so it is put back at the same index and the list is
@@ -1798,10 +1793,8 @@ namespace ShisenCS {
                 writeInt(fs, mov.ord2);
             }
 
-            intTmp = 4;
-            writeInt(fs, intTmp);
-            intTmp = _redo.count();
-            writeInt(fs, intTmp);
+            writeInt(fs, 4);
+            writeInt(fs, _redo.count());
 
             for (var t = 0; t < _redo.count(); t++) {
                 Move mov = _redo.take(t);
@@ -1815,42 +1808,25 @@ namespace ShisenCS {
                 writeInt(fs, mov.ord2);
             }
 
-            intTmp = 25;
-            writeInt(fs, intTmp);
+            writeInt(fs, 25);
             writeInt(fs, Starttime);
 
-            intTmp = 26;
-            writeInt(fs, intTmp);
-            intTmp = Properties.Settings.Default.size;
-            writeInt(fs, intTmp);
-            intTmp = Properties.Settings.Default.speed;
-            writeInt(fs, intTmp);
-            intTmp = Properties.Settings.Default.level;
-            writeInt(fs, intTmp);
-            intTmp = ((Properties.Settings.Default.unsovableGame) ? 1 : 0);
-            writeInt(fs, intTmp);
-            intTmp = ((Properties.Settings.Default.mouseKeyboard) ? 1 : 0);
-            writeInt(fs, intTmp);
-            intTmp = ((Properties.Settings.Default.suppress3D) ? 1 : 0);
-            writeInt(fs, intTmp);
-            intTmp = ((Properties.Settings.Default.animatedLinks) ? 1 : 0);
-            writeInt(fs, intTmp);
-            intTmp = ((Properties.Settings.Default.suppressBeep) ? 1 : 0);
-            writeInt(fs, intTmp);
-            intTmp = ((Properties.Settings.Default.AsamaBackground) ? 1 : 0);
-            writeInt(fs, intTmp);
-            intTmp = ((Properties.Settings.Default.defaultBackground) ? 1 : 0);
-            writeInt(fs, intTmp);
-            intTmp = Properties.Settings.Default.gameMode;
-            writeInt(fs, intTmp);
-            intTmp = ((Properties.Settings.Default.CheatMode) ? 1 : 0);
-            writeInt(fs, intTmp);
-            intTmp = ((Properties.Settings.Default.DemoUsed) ? 1 : 0);
-            writeInt(fs, intTmp);
-            intTmp = 7;
-            writeInt(fs, intTmp);
-            intTmp = Properties.Settings.Default.tileSets.Length;
-            writeInt(fs, intTmp);
+            writeInt(fs, 26);
+            writeInt(fs, Properties.Settings.Default.size);
+            writeInt(fs, Properties.Settings.Default.speed);
+            writeInt(fs, Properties.Settings.Default.level);
+            writeInt(fs, Properties.Settings.Default.unsovableGame ? 1 : 0);
+            writeInt(fs, Properties.Settings.Default.mouseKeyboard ? 1 : 0);
+            writeInt(fs, Properties.Settings.Default.suppress3D ? 1 : 0);
+            writeInt(fs, Properties.Settings.Default.animatedLinks ? 1 : 0);
+            writeInt(fs, Properties.Settings.Default.suppressBeep ? 1 : 0);
+            writeInt(fs, Properties.Settings.Default.AsamaBackground ? 1 : 0);
+            writeInt(fs, Properties.Settings.Default.defaultBackground ? 1 : 0);
+            writeInt(fs, Properties.Settings.Default.gameMode);
+            writeInt(fs, Properties.Settings.Default.CheatMode ? 1 : 0);
+            writeInt(fs, Properties.Settings.Default.DemoUsed ? 1 : 0);
+            writeInt(fs, 7);
+            writeInt(fs, Properties.Settings.Default.tileSets.Length);
             // Each character is written as two bytes, low byte first.
             writeString(fs, Properties.Settings.Default.tileSets);
         }  // SaveBoard
@@ -1860,54 +1836,51 @@ namespace ShisenCS {
         /// stops at once, leaving what was read so far in place and LoadGame set.
         /// </summary>
         public int LoadBoard(FileStream fs) {
-            int intTmp; // int
-            int h;
+            int intTmp;
             int tile;
-            int m, n;
+            int x1, y1, x2, y2;
             int ord1, ord2;
             Move mov;
 
-            // t is the cell count before loading; it is passed to loadBoard together with the new
-            // count ss.
-            int t = x_tiles() * y_tiles();
+            // The cell count before loading is passed to loadBoard together with the new count.
+            int oldCellCount = x_tiles() * y_tiles();
             intTmp = readInt(fs);
             if (intTmp != 201) {
                 return 2;       // File is no good
             }
-            var ss = readInt(fs);
+            var cellCount = readInt(fs);
             LoadGame = true;
-            int o;
-            int location;
-            var nf = 0;
-            var of = 0;
+            int cell;
+            var rows = 0;
+            var columns = 0;
             // The cell count selects the board size. The five counts are those of the
             // constructor's sizes, from 84 = 14 x 6 up to 480 = 30 x 16; any other count leaves
             // both dimensions 0.
-            switch (ss) {
+            switch (cellCount) {
                 case 84:
-                    nf = 6;
-                    of = 14;
+                    rows = 6;
+                    columns = 14;
                     break;
                 case 144:
-                    nf = 8;
-                    of = 18;
+                    rows = 8;
+                    columns = 18;
                     break;
                 case 288:
-                    nf = 12;
-                    of = 24;
+                    rows = 12;
+                    columns = 24;
                     break;
                 case 364:
-                    nf = 14;
-                    of = 26;
+                    rows = 14;
+                    columns = 26;
                     break;
                 case 480:
-                    nf = 16;
-                    of = 30;
+                    rows = 16;
+                    columns = 30;
                     break;
             }
-            _x_tiles = of;
-            _y_tiles = nf;
-            switch (ss) {
+            _x_tiles = columns;
+            _y_tiles = rows;
+            switch (cellCount) {
                 case 84:
                     Program.myWindow.x6ToolStripMenuItem_Click(null, null);
                     break;
@@ -1934,22 +1907,22 @@ namespace ShisenCS {
             DisCurs.y = _y_tiles / 2;
             MyShisenWindow.myTile.moveDisCurs(DisCurs.x, DisCurs.y, x_tiles());
 
-            Board.field = new BdPos[ss];
-            loadedTileForCubes = new int[ss];
-            loadedPlacementForCubes = new int[ss];
-            loadedZorderForCubes = new int[ss];
+            Board.field = new BdPos[cellCount];
+            loadedTileForCubes = new int[cellCount];
+            loadedPlacementForCubes = new int[cellCount];
+            loadedZorderForCubes = new int[cellCount];
             intTmp = readInt(fs);
 
             if (intTmp != 2) {
                 return 2;       // File is no good
             }
-            for (o = 0; o < ss; o++) {
-                Board.field[o].t = readInt(fs);      // Picture # of tile
-                Board.field[o].tileOrdinal = readInt(fs);
-                loadedTileForCubes[o] = readInt(fs);   // Picture # of tile
-                loadedPlacementForCubes[o] = readInt(fs);
-                loadedZorderForCubes[o] = readInt(fs);
-                Board.field[o].m = 0;
+            for (cell = 0; cell < cellCount; cell++) {
+                Board.field[cell].t = readInt(fs);      // Picture # of tile
+                Board.field[cell].tileOrdinal = readInt(fs);
+                loadedTileForCubes[cell] = readInt(fs);   // Picture # of tile
+                loadedPlacementForCubes[cell] = readInt(fs);
+                loadedZorderForCubes[cell] = readInt(fs);
+                Board.field[cell].m = 0;
             }
             clearUndoRedo();
             intTmp = readInt(fs);
@@ -1958,16 +1931,16 @@ namespace ShisenCS {
             }
             intTmp = readInt(fs);
             for (; intTmp > 0; intTmp--) {
-                n = readInt(fs);
-                h = readInt(fs);
-                m = readInt(fs);
-                location = readInt(fs);
+                x1 = readInt(fs);
+                x2 = readInt(fs);
+                y1 = readInt(fs);
+                y2 = readInt(fs);
                 tile = readInt(fs);
                 ord1 = readInt(fs);
                 ord2 = readInt(fs);
-                // The file holds x1, x2, y1, y2. n, h, m and location receive them in that order
-                // and are passed in the constructor's x1, y1, x2, y2 order.
-                mov = new Move(n, m, h, location, tile, ord1, ord2);
+                // The file holds x1, x2, y1, y2, in that order; the constructor takes x1, y1, x2,
+                // y2.
+                mov = new Move(x1, y1, x2, y2, tile, ord1, ord2);
                 _undo.append(mov);
             }
             intTmp = readInt(fs);
@@ -1977,14 +1950,14 @@ namespace ShisenCS {
 
             intTmp = readInt(fs);
             for (; intTmp > 0; intTmp--) {
-                n = readInt(fs);
-                h = readInt(fs);
-                m = readInt(fs);
-                location = readInt(fs);
+                x1 = readInt(fs);
+                x2 = readInt(fs);
+                y1 = readInt(fs);
+                y2 = readInt(fs);
                 tile = readInt(fs);
                 ord1 = readInt(fs);
                 ord2 = readInt(fs);
-                mov = new Move(n, m, h, location, tile, ord1, ord2);
+                mov = new Move(x1, y1, x2, y2, tile, ord1, ord2);
                 _redo.append(mov);
             }
             MyShisenWindow.EnableMenu();
@@ -2003,21 +1976,21 @@ namespace ShisenCS {
             Properties.Settings.Default.level = readInt(fs);
             // The seven flags saved after level are read only to step past them and are not
             // applied. Reading stops after DemoUsed.
-            h = readInt(fs);
-            m = readInt(fs);
-            n = readInt(fs);
-            tile = readInt(fs);
-            tile = readInt(fs);
-            location = readInt(fs);
-            intTmp = readInt(fs);
+            readInt(fs);
+            readInt(fs);
+            readInt(fs);
+            readInt(fs);
+            readInt(fs);
+            readInt(fs);
+            readInt(fs);
             Properties.Settings.Default.gameMode = readInt(fs);
             Program.myWindow.updateWindowText();
             intTmp = readInt(fs);
-            Properties.Settings.Default.CheatMode = (intTmp == 1 ? true : false);
+            Properties.Settings.Default.CheatMode = intTmp == 1;
             intTmp = readInt(fs);
-            Properties.Settings.Default.DemoUsed = (intTmp == 1 ? true : false);
+            Properties.Settings.Default.DemoUsed = intTmp == 1;
             Program.myWindow.checkMenuItem();
-            MyShisenWindow.myTile.loadBoard(ss, t);
+            MyShisenWindow.myTile.loadBoard(cellCount, oldCellCount);
             LoadGame = false;
             return 0;
         }  // LoadBoard
