@@ -52,8 +52,7 @@ namespace ShisenCS {
         public int TOONEAR = 15;
 
         /// <summary>
-        /// Nothing in this class assigns EMPTY, so it keeps the default 0. attraction and
-        /// rightMouseClicked test cells against a literal 0 and depend on that.
+        /// Nothing assigns EMPTY, so it keeps the default 0, the kind of a cell without a tile.
         /// </summary>
         public int EMPTY;
         private static BdPos[] field;
@@ -80,11 +79,11 @@ namespace ShisenCS {
             public int tileOrdinal;
             public int nx;
 
-            public moveStr(int tox, int toy, int to, int nX) {
-                this.toX = tox;
-                this.toY = toy;
-                this.tileOrdinal = to;
-                this.nx = nX;
+            public moveStr(int toX, int toY, int tileOrdinal, int nx) {
+                this.toX = toX;
+                this.toY = toY;
+                this.tileOrdinal = tileOrdinal;
+                this.nx = nx;
             }
         }
 
@@ -211,7 +210,7 @@ namespace ShisenCS {
             this.mark_y = -1;
             while (_undo.count() != 0) _undo.removeFirst();
             while (_redo.count() != 0) _redo.removeFirst();
-            int x, y; // int
+            int x, y;
             for (x = 0; x < this.x_tiles(); x++) {
                 for (y = 0; y < this.y_tiles(); y++) {
                     this.setField(x, y, this.EMPTY);
@@ -220,7 +219,7 @@ namespace ShisenCS {
             // Generating new board
             int kind;
             var rnd = new System.Random();
-            var tile_num = new int[36]; ;
+            var tile_num = new int[36];
             var bd_num = this.x_tiles() * this.y_tiles();
 
             for (x = 0; x < 36; x++) {
@@ -251,7 +250,7 @@ namespace ShisenCS {
             for (x = 0; x < 36; x++) {
                 usedTable[x] = 0;
             }
-            int saw;
+            int dealtTile;
             var remain_num = bd_num;
             // Tiles are dealt four of a kind at a time into random free cells, so the cell count
             // must be a multiple of 4; all five sizes are (84, 144, 288, 364 and 480 cells). Kinds
@@ -265,7 +264,7 @@ namespace ShisenCS {
                     remain_kind = 36;
                 }
                 // Put 4 of one kind
-                saw = 0;
+                dealtTile = 0;
                 // Picks the y-th kind still unused. Example: with kinds 0 and 2 used and y = 1,
                 // the walk skips 0, counts 1, skips 2 and stops on 3, the second unused kind.
                 y = rnd.Next(remain_kind);
@@ -282,7 +281,7 @@ namespace ShisenCS {
                 for (; usedTable[kind] == 1; kind++) {
                     if (kind >= 36) break;
                 }
-                saw = tile_num[kind];
+                dealtTile = tile_num[kind];
                 usedTable[kind] = 1;
                 remain_kind--;
                 for (x = 0; x < 4; x++) {
@@ -290,13 +289,13 @@ namespace ShisenCS {
                     // the y-th unmarked cell. The flags are cleared again once every cell is
                     // filled.
                     y = rnd.Next(remain_num);
-                    int z; // int
+                    int z;
                     for (z = 0, kind = 0; kind < bd_num; kind++) {
                         if (field[kind].m == 1) continue;
                         if (z == y) break;
                         z++;
                     }
-                    field[kind].t = saw;
+                    field[kind].t = dealtTile;
                     remain_num--;
                     field[kind].m = 1;
                     count++;
@@ -535,7 +534,7 @@ namespace ShisenCS {
         /// replayed with the pair.
         /// </summary>
         public void redo() {
-            var err = true;
+            var done = true;
 
             if (this.canRedo()) {
                 var mov = _redo.take(0);
@@ -560,14 +559,14 @@ namespace ShisenCS {
                         if (this.canRedo()) {
                             mov = _redo.take(0);
                             if (mov.tile == VATTRACT || mov.tile == HATTRACT)
-                                err = false;
+                                done = false;
                             else {
                                 _redo.insert(0, mov);
-                                err = true;
+                                done = true;
                             }
                         } else
-                            err = true;
-                    } while (!err);
+                            done = true;
+                    } while (!done);
                     return;
                 }
                 // Emptying a cell clears only its kind, so getOrdinal still finds the cubes to
@@ -593,14 +592,14 @@ namespace ShisenCS {
                         if (this.canRedo()) {
                             mov = _redo.take(0);
                             if (mov.tile == VATTRACT || mov.tile == HATTRACT)
-                                err = false;
+                                done = false;
                             else {
                                 _redo.insert(0, mov);
-                                err = true;
+                                done = true;
                             }
                         } else
-                            err = true;
-                    } while (!err);
+                            done = true;
+                    } while (!done);
                 }
             }
         }  // redo
@@ -641,7 +640,7 @@ namespace ShisenCS {
         /// Example on an 18-wide board: ordinal 40 is x 4, y 2.
         /// </summary>
         public int getField(int ordinal) {
-            int x; // int
+            int x;
             var y = ordinal / this.x_tiles();
             x = ordinal % this.x_tiles();
             return this.getField(x, y);
@@ -826,7 +825,7 @@ namespace ShisenCS {
         /// </summary>
         public bool solvable(bool norestore) {
 
-            int[] nofield = null;
+            int[] savedField = null;
             Move mov;
             Link plnk = new Link();
             BList saveUndo = new BList();
@@ -843,9 +842,9 @@ namespace ShisenCS {
                     saveRedo.append(mov);
                 }
 
-                nofield = new int[this.x_tiles() * this.y_tiles()];
+                savedField = new int[this.x_tiles() * this.y_tiles()];
                 for (int counter = 0; counter < (this.x_tiles() * this.y_tiles()); counter++) {
-                    nofield[counter] = Board.field[counter].t;
+                    savedField[counter] = Board.field[counter].t;
                 }
             }
             this.clearLinkPath(plnk);
@@ -873,7 +872,7 @@ namespace ShisenCS {
             var left = this.tilesLeft();
             if (!norestore) {
                 for (int counter = 0; counter < this.x_tiles() * this.y_tiles(); counter++) {
-                    Board.field[counter].t = nofield[counter];
+                    Board.field[counter].t = savedField[counter];
                 }
 
                 while (_undo.count() != 0) {
@@ -1239,7 +1238,7 @@ namespace ShisenCS {
                         break;
                     }
                     for (int y = 0; y < this.y_tiles(); y++) {
-                        if (this.getField(x, y) != 0) {
+                        if (this.getField(x, y) != this.EMPTY) {
                             found = true;
                             Top = -1;
                             break;
@@ -1257,7 +1256,7 @@ namespace ShisenCS {
                     x = Top + 1;
                     for (; x < this.x_tiles(); x++) {
                         for (int y = 0; y < this.y_tiles(); y++) {
-                            if (this.getField(x, y) != 0) {
+                            if (this.getField(x, y) != this.EMPTY) {
                                 empty = false;
                                 break;
                             }
@@ -1276,7 +1275,7 @@ namespace ShisenCS {
                             break;
                         }
                         for (x = 0; x < this.x_tiles(); x++) {
-                            if (this.getField(x, y) != 0) {
+                            if (this.getField(x, y) != this.EMPTY) {
                                 found = true;
                                 Top = -1;
                                 break;
@@ -1291,7 +1290,7 @@ namespace ShisenCS {
                         y = Top + 1;
                         for (; y < this.y_tiles(); y++) {
                             for (x = 0; x < this.x_tiles(); x++) {
-                                if (this.getField(x, y) != 0) {
+                                if (this.getField(x, y) != this.EMPTY) {
                                     empty = false;
                                     break;
                                 }
@@ -1588,15 +1587,15 @@ namespace ShisenCS {
 
             int[] dy = new int[4] { -1, 0, 1, 0 };
             int[] dx = new int[4] { 0, 1, 0, -1 };
-            int TileDistX;
+            int direction;
             int TilePosX;
             int TilePosY;
             int i2;
             TilePosX = plnk.x1;
             TilePosY = plnk.y1;
-            for (TileDistX = 0; TileDistX < 4; TileDistX++) {
-                plnk.x1 = TilePosX + dx[TileDistX];
-                plnk.y1 = TilePosY + dy[TileDistX];
+            for (direction = 0; direction < 4; direction++) {
+                plnk.x1 = TilePosX + dx[direction];
+                plnk.y1 = TilePosY + dy[direction];
                 // getField returns EMPTY for any position off the board, so the bounds test is
                 // what stops the walk, at -1 or one past the last index.
                 while (this.getField(plnk.x1, plnk.y1) == this.EMPTY &&
@@ -1616,8 +1615,8 @@ namespace ShisenCS {
                         plnk.y1 = TilePosY;
                         return true;
                     }
-                    plnk.x1 = plnk.x1 + dx[TileDistX];
-                    plnk.y1 = plnk.y1 + dy[TileDistX];
+                    plnk.x1 = plnk.x1 + dx[direction];
+                    plnk.y1 = plnk.y1 + dy[direction];
 
                 }
             }
@@ -2074,7 +2073,7 @@ namespace ShisenCS {
             int x = Placement % this.x_tiles();
             int y = (Placement / this.x_tiles());
             int tile = this.getField(x, y);
-            if (tile == 0) {
+            if (tile == this.EMPTY) {
                 Program.myWindow.markError();
                 this.clearMark(-2);
                 return;
@@ -2091,8 +2090,8 @@ namespace ShisenCS {
                                                     (tileY * x_tiles() + tileX));}
 
             {
-                int x2; // int
-                int y2; // int
+                int x2;
+                int y2;
                 for (x2 = 0; x2 < this.x_tiles(); x2++) {
                     for (y2 = 0; y2 < this.y_tiles(); y2++) {
                         if (tile == getField(x2, y2)) {
@@ -2115,7 +2114,6 @@ namespace ShisenCS {
         public void marked(int x, int y) {
             int first;
             int second;
-            ;
             if (this.getField(x, y) == this.EMPTY) {
                 return;
             }
@@ -2170,10 +2168,10 @@ namespace ShisenCS {
                             this.getOrdinal(x, y));
                 }
                 // mark_x is still needed for gravity after the selection is cleared.
-                int mark_X = this.mark_x;
+                int firstX = this.mark_x;
                 mark_x = -1;
                 mark_y = -1;
-                this.gravity(x, mark_X, true);
+                this.gravity(x, firstX, true);
                 if (this.fallFlag())
                     this.fallTile(false, false);
                 if (this.attractFlag()) {
