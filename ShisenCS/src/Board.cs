@@ -17,7 +17,7 @@ namespace ShisenCS {
         private Link[] demoLink2;
         private int demoLinkCtr2;
 
-        public bool Terminate;
+        public bool DemoRunning;
         public int mark_x;
         public int mark_y;
 
@@ -30,7 +30,7 @@ namespace ShisenCS {
         private int delay;
 
         private static int _shuffle;
-        private static int Starttime;
+        private static int timeForGame;
         public bool DemoUsed;
         public bool PauseTimer;
         public int pauseDemo;
@@ -63,8 +63,8 @@ namespace ShisenCS {
 
         private bool _solvable_flag;
 
-        public System.Threading.Timer idTimer3;
-        public System.Threading.Timer idTimer2;
+        public System.Threading.Timer gameClock;
+        public System.Threading.Timer demoTimer;
 
         private BList _undo;
         private BList _redo;
@@ -156,7 +156,7 @@ namespace ShisenCS {
                     setShuffle(9);
                     break;
             }
-            this.clearStarttime();
+            this.clearTimeForGame();
             // The delay is in milliseconds; it is used for Thread.Sleep and for the demo timer
             // period.
             switch (Properties.Settings.Default.speed) {
@@ -202,9 +202,9 @@ namespace ShisenCS {
         /// </summary>
         public void newGame() {
             // The clock of the last deal stops before the new one starts.
-            if (idTimer3 != null)
-                idTimer3.Dispose();
-            this.Terminate = false;
+            if (gameClock != null)
+                gameClock.Dispose();
+            this.DemoRunning = false;
             this.clearMark();
             this.mark_x = -1;
             this.mark_y = -1;
@@ -329,9 +329,9 @@ namespace ShisenCS {
             // false the board is played as dealt and the clock starts here.
             this._solvable_flag = Properties.Settings.Default.unsovableGame;
             if (!this._solvable_flag) {
-                this.clearStarttime();
-                // The timer fires at once and then every 1000 ms, so Starttime counts seconds.
-                idTimer3 = new System.Threading.Timer(
+                this.clearTimeForGame();
+                // The timer fires at once and then every 1000 ms, so timeForGame counts seconds.
+                gameClock = new System.Threading.Timer(
                                 new System.Threading.TimerCallback(updateGameDuration),
                                 MyShisenWindow.label1, 0, 1000);
                 MyShisenWindow.EnableMenu();
@@ -425,8 +425,8 @@ namespace ShisenCS {
             for (y = 0; y < kind; y++) {
                 Board.field[y] = field2[y];
             }
-            this.clearStarttime();
-            idTimer3 = new System.Threading.Timer(
+            this.clearTimeForGame();
+            gameClock = new System.Threading.Timer(
                             new System.Threading.TimerCallback(updateGameDuration),
                             MyShisenWindow.label1, 0, 1000);
             MyShisenWindow.EnableMenu();
@@ -756,26 +756,26 @@ namespace ShisenCS {
         /// <summary>
         /// Resets the clock and both demo-used flags together.
         /// </summary>
-        public void clearStarttime() {
-            Starttime = 0;
+        public void clearTimeForGame() {
+            timeForGame = 0;
             DemoUsed = false;
             Properties.Settings.Default.DemoUsed = false;
-        }  // clearStarttime
+        }  // clearTimeForGame
 
         /// <summary>
-        /// Called by idTimer3 once a second. PauseTimer stops the count, but the timer keeps
+        /// Called by gameClock once a second. PauseTimer stops the count, but the timer keeps
         /// firing.
         /// </summary>
         public void updateGameDuration(Object obj) {
             if (PauseTimer)
                 return;
-            MyShisenWindow.myBoard.updateStarttime();
+            MyShisenWindow.myBoard.updateTimeForGame();
             this.updateScore();
         }  // updateGameDuration
 
-        private void updateStarttime() {
-            Starttime++;
-        }  // updateStarttime
+        private void updateTimeForGame() {
+            timeForGame++;
+        }  // updateTimeForGame
 
         /// <summary>
         /// Builds the status text from message 102 with hours, minutes, seconds, tiles left and
@@ -1303,7 +1303,7 @@ namespace ShisenCS {
                     }
                     if (Top != -1) {
                         // During the demo the next two timer ticks are skipped.
-                        if (Terminate)
+                        if (DemoRunning)
                             pauseDemo = 2;
                         if (Top < this.y_tiles() / 2) {
                             for (y = Top - 1; y >= 0; y--) {
@@ -1358,7 +1358,7 @@ namespace ShisenCS {
                     }
                 } else {  // do vertical attraction
                     if (Top != -1) {
-                        if (Terminate)
+                        if (DemoRunning)
                             pauseDemo = 2;
                         if (Top < x_tiles() / 2) {
                             for (x = Top - 1; x >= 0; x--) {
@@ -1415,7 +1415,7 @@ namespace ShisenCS {
         }  // Attraction
 
         public int getTimeForGame() {
-            return Starttime;
+            return timeForGame;
         }  // getTimeForGame
 
         public int tilesLeft() {
@@ -1759,8 +1759,8 @@ namespace ShisenCS {
         /// File layout, every value a 4-byte little-endian int: 201 and the cell count; tag 2 and
         /// five values per cell (kind, ordinal, cube tile, cube placement, cube Z offset cut to an
         /// int); tag 3, the undo count and seven values per move; tag 4 and the redo list the same
-        /// way; tag 25 and Starttime; tag 26 and the settings; then 7, the tile-set name length and
-        /// its characters. LoadBoard reads in the same order.
+        /// way; tag 25 and timeForGame; tag 26 and the settings; then 7, the tile-set name length
+        /// and its characters. LoadBoard reads in the same order.
         /// </summary>
         public void SaveBoard(FileStream fs) {
             writeInt(fs, 201);   // File Identifier
@@ -1808,7 +1808,7 @@ namespace ShisenCS {
             }
 
             writeInt(fs, 25);
-            writeInt(fs, Starttime);
+            writeInt(fs, timeForGame);
 
             writeInt(fs, 26);
             writeInt(fs, Properties.Settings.Default.size);
@@ -1965,7 +1965,7 @@ namespace ShisenCS {
             if (intTmp != 25) {
                 return 2;       // File is no good
             }
-            Starttime = readInt(fs);
+            timeForGame = readInt(fs);
             intTmp = readInt(fs);
             if (intTmp != 26) {
                 return 2;       // File is no good
@@ -2163,7 +2163,7 @@ namespace ShisenCS {
                 // of the cells it fills. In plain mode tileMadeMove is called instead by
                 // unMarkLink after the link has been shown.
                 if (this.gravity_flag || this.fall_flag || this.attract_flag) {
-                    if (!this.Terminate)
+                    if (!this.DemoRunning)
                         MyShisenWindow.myTile.tileMadeMove(this.getOrdinal(this.mark_x, this.mark_y),
                             this.getOrdinal(x, y));
                 }
@@ -2205,7 +2205,7 @@ namespace ShisenCS {
             while (_redo.count() != 0) {
                 _redo.removeFirst();
             }
-            if (!Terminate) {
+            if (!DemoRunning) {
                 try {
                     MyShisenWindow.EnableMenu();
                 } catch {
@@ -2222,7 +2222,7 @@ namespace ShisenCS {
         private void markedLinkThread(Object link) {
             MyShisenWindow.myTile.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send,
                                                                    (LinkDelegate)markedLink, link);
-            if (Terminate)
+            if (DemoRunning)
                 Thread.Sleep(this.getDelay() * 2 / 3);
             else
                 Thread.Sleep(this.getDelay());
@@ -2245,7 +2245,7 @@ namespace ShisenCS {
             this.setMark(link.x1, link.y1, 0);
             this.setMark(link.x2, link.y2, 0);
             this.undrawLink(link);
-            if (Terminate) {
+            if (DemoRunning) {
                 MyShisenWindow.myTile.tileMadeMove(this.getOrdinal(link.x1, link.y1),
                     this.getOrdinal(link.x2, link.y2));
                 return;
@@ -2454,8 +2454,8 @@ namespace ShisenCS {
             pauseDemo = 0;
             Properties.Settings.Default.CheatMode = true;
             Program.myWindow.toolStripStatusLabel2.Text = Message.get_String(101);
-            Terminate = true;              // turn off any animation that would disable the game
-            int idTime = 1000;             // default idTimer2
+            DemoRunning = true;              // turn off any animation that would disable the game
+            int idTime = 1000;             // default demoTimer
             if (fallFlag() || attractFlag() || gravityFlag()) {
                 switch (Properties.Settings.Default.size) {
                     case 1: idTime = getDelay() * 3; break;
@@ -2472,15 +2472,15 @@ namespace ShisenCS {
             // through 0 to 23, so a slot is reused only after 24 ticks.
             demoLink = new Link[25];
             demoLink2 = new Link[25];
-            idTimer2 = new System.Threading.Timer(new TimerCallback(this.finish), demoLink, 0, idTime);
+            demoTimer = new System.Threading.Timer(new TimerCallback(this.finish), demoLink, 0, idTime);
         }  // demo
 
         /// <summary>
-        /// idTimer2 must have been created by demo first.
+        /// demoTimer must have been created by demo first.
         /// </summary>
         public void stopDemoTimer() {
-            idTimer2.Dispose();
-            Terminate = false;
+            demoTimer.Dispose();
+            DemoRunning = false;
         }  // stopDemoTimer
 
         private void showBoard(bool show) {
@@ -2490,8 +2490,8 @@ namespace ShisenCS {
         }
 
         /// <summary>
-        /// Called by idTimer2 on a thread-pool thread. Each tick plays one randomly chosen linkable
-        /// pair unless pauseDemo asks for the tick to be skipped.
+        /// Called by demoTimer on a thread-pool thread. Each tick plays one randomly chosen
+        /// linkable pair unless pauseDemo asks for the tick to be skipped.
         /// </summary>
         private void finish(Object demoLink) {
             Link[] firstLink = (Link[])demoLink;
@@ -2509,7 +2509,7 @@ namespace ShisenCS {
             this.demoLinkCtr2 = demoLinkCtr;
             firstLink[demoLinkCtr] = new Link();
             var lnk = firstLink[demoLinkCtr];
-            Terminate = true;        // Let the 'Marked' Thread that fires off know not to disturb the board.
+            DemoRunning = true;        // Let the 'Marked' Thread that fires off know not to disturb the board.
             this.clearMark();
             this.clearLinkPath(lnk);
             var count = 0;

@@ -28,7 +28,7 @@ namespace ShisenCS
         public static bool ChangeTile;
         public static string status2Txt = "";
         public static bool Paused;
-        public static ExternalTileSet NeweTS;
+        public static ExternalTileSet externalTileSet;
         public bool isFullScreen;
 
         // The Board constructor's tables: delay in ms by speed 1..5, swaps per cell by level 1..3.
@@ -269,7 +269,7 @@ namespace ShisenCS
         /// <summary>
         /// The number of external tile sets that SHISENTS.LST lists; 0 without the file.
         /// </summary>
-        public static int IsExternalTS() {
+        public static int externalTSCount() {
             int n = 0;
             while (ManageTilesetDlg.GetExternalTSdata(n + 1) != null)
                 n++;
@@ -309,7 +309,7 @@ namespace ShisenCS
         /// </summary>
         public void EndOfGame() {
             if (myBoard.tilesLeft() == 0) {
-                myBoard.idTimer3.Change(Timeout.Infinite, Timeout.Infinite);
+                myBoard.gameClock.Change(Timeout.Infinite, Timeout.Infinite);
                 myBoard.updateScore();
                 HighScore hs = new HighScore();
                 hs.seconds = myBoard.getTimeForGame();
@@ -426,7 +426,7 @@ namespace ShisenCS
         /// Starts the demo, or stops it as a key does in Tile.disCursKbHandler.
         /// </summary>
         private void demo_Click(object sender, EventArgs e) {
-            if (myBoard.Terminate) {
+            if (myBoard.DemoRunning) {
                 myBoard.stopDemoTimer();
                 EnableMenu();
             } else {
@@ -449,7 +449,7 @@ namespace ShisenCS
                         // The mode, speed and level read from the file apply to the board too,
                         // and the clock runs on from the loaded time, even after an ended game.
                         applySettings();
-                        myBoard.idTimer3.Change(0, 1000);
+                        myBoard.gameClock.Change(0, 1000);
                     } else if (myBoard.LoadGame) {
                         // LoadBoard stopped after it had begun to replace the board: a new game
                         // at the size it set replaces the half-loaded one; a width of 0 makes
@@ -474,10 +474,10 @@ namespace ShisenCS
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e) {
-            if (myBoard.idTimer3 != null)
-                myBoard.idTimer3.Dispose();
-            if (myBoard.idTimer2 != null)
-                myBoard.idTimer2.Dispose();
+            if (myBoard.gameClock != null)
+                myBoard.gameClock.Dispose();
+            if (myBoard.demoTimer != null)
+                myBoard.demoTimer.Dispose();
             Properties.Settings.Default.Save();
             base.OnFormClosing(e);
         }

@@ -137,7 +137,7 @@ namespace ShisenCS
 
             if (MyShisenWindow.tsON)
             {
-                if (getDLLts() + MyShisenWindow.IsExternalTS() >= Properties.Settings.Default.tileSetOrdinal - 1)
+                if (getDLLts() + MyShisenWindow.externalTSCount() >= Properties.Settings.Default.tileSetOrdinal - 1)
                 {
                     defaultTileSet = Properties.Settings.Default.tileSetOrdinal;
                     if (defaultTileSet < 1)
@@ -152,7 +152,7 @@ namespace ShisenCS
             }
             else
             {
-                if (MyShisenWindow.IsExternalTS() >= Properties.Settings.Default.tileSetOrdinal - 1)
+                if (MyShisenWindow.externalTSCount() >= Properties.Settings.Default.tileSetOrdinal - 1)
                 {
                     defaultTileSet = Properties.Settings.Default.tileSetOrdinal;
                     if (defaultTileSet < 1)
@@ -1055,21 +1055,21 @@ namespace ShisenCS
                 }
                 else
                 {
-                    if (MyShisenWindow.IsExternalTS() != 0)
+                    if (MyShisenWindow.externalTSCount() != 0)
                     {
                         // external tileset
                         // get data from .INI file instead
-                        MyShisenWindow.NeweTS = ManageTilesetDlg.GetExternalTSdata(tilesetOrdinal - MyShisenWindow.numberOfBitmaps);
-                        tileHeight = MyShisenWindow.NeweTS.TileHeight;
-                        tileWidth = MyShisenWindow.NeweTS.TileWidth;
+                        MyShisenWindow.externalTileSet = ManageTilesetDlg.GetExternalTSdata(tilesetOrdinal - MyShisenWindow.numberOfBitmaps);
+                        tileHeight = MyShisenWindow.externalTileSet.TileHeight;
+                        tileWidth = MyShisenWindow.externalTileSet.TileWidth;
                         // RightColor is taken as 0xRRGGBB; any alpha bits are dropped and full
                         // opacity is used, and one colour serves both left and bottom sides.
-                        byte Red = Convert.ToByte((MyShisenWindow.NeweTS.RightColor & 0xFF0000) >> 16);
-                        byte Green = Convert.ToByte((MyShisenWindow.NeweTS.RightColor & 0xFF00) >> 8);
-                        byte Blue = Convert.ToByte(MyShisenWindow.NeweTS.RightColor & 0xFF);
+                        byte Red = Convert.ToByte((MyShisenWindow.externalTileSet.RightColor & 0xFF0000) >> 16);
+                        byte Green = Convert.ToByte((MyShisenWindow.externalTileSet.RightColor & 0xFF00) >> 8);
+                        byte Blue = Convert.ToByte(MyShisenWindow.externalTileSet.RightColor & 0xFF);
                         myLeftBrush = new SolidColorBrush(Color.FromArgb((byte)255, Red, Green, Blue));
                         myBottomBrush = myLeftBrush;
-                        string strTileSetFilename = MyShisenWindow.NeweTS.FileName;
+                        string strTileSetFilename = MyShisenWindow.externalTileSet.FileName;
                         System.Drawing.Image temptilesetimage = System.Drawing.Image.FromFile(strTileSetFilename);
                         resourceBitmap = new Bitmap(temptilesetimage);
                         temptilesetimage.Dispose();
@@ -1085,19 +1085,19 @@ namespace ShisenCS
                     }
                 }
             }
-            else if (MyShisenWindow.IsExternalTS() != 0)
+            else if (MyShisenWindow.externalTSCount() != 0)
             {
                 // external tileset
                 // get data from .INI file instead
-                MyShisenWindow.NeweTS = ManageTilesetDlg.GetExternalTSdata(tilesetOrdinal);
-                tileHeight = MyShisenWindow.NeweTS.TileHeight;
-                tileWidth = MyShisenWindow.NeweTS.TileWidth;
-                byte Red = Convert.ToByte((MyShisenWindow.NeweTS.RightColor & 0xFF0000) >> 16);
-                byte Green = Convert.ToByte((MyShisenWindow.NeweTS.RightColor & 0xFF00) >> 8);
-                byte Blue = Convert.ToByte(MyShisenWindow.NeweTS.RightColor & 0xFF);
+                MyShisenWindow.externalTileSet = ManageTilesetDlg.GetExternalTSdata(tilesetOrdinal);
+                tileHeight = MyShisenWindow.externalTileSet.TileHeight;
+                tileWidth = MyShisenWindow.externalTileSet.TileWidth;
+                byte Red = Convert.ToByte((MyShisenWindow.externalTileSet.RightColor & 0xFF0000) >> 16);
+                byte Green = Convert.ToByte((MyShisenWindow.externalTileSet.RightColor & 0xFF00) >> 8);
+                byte Blue = Convert.ToByte(MyShisenWindow.externalTileSet.RightColor & 0xFF);
                 myLeftBrush = new SolidColorBrush(Color.FromArgb((byte)255, Red, Green, Blue));
                 myBottomBrush = myLeftBrush;
-                string strTileSetFilename = MyShisenWindow.NeweTS.FileName;
+                string strTileSetFilename = MyShisenWindow.externalTileSet.FileName;
                 System.Drawing.Image temptilesetimage = System.Drawing.Image.FromFile(strTileSetFilename);
                 resourceBitmap = new Bitmap(temptilesetimage);
                 temptilesetimage.Dispose();
@@ -1798,7 +1798,7 @@ namespace ShisenCS
             xAnimation.To = tilePos(toY * nx + toX).OffsetX;
 
             int delay;
-            if (MyShisenWindow.myBoard.Terminate)
+            if (MyShisenWindow.myBoard.DemoRunning)
             {
                 delay = MyShisenWindow.myBoard.getDelay() / 3;
             }
@@ -1993,7 +1993,7 @@ namespace ShisenCS
          
             else
             {
-                if (MyShisenWindow.myBoard.Terminate)
+                if (MyShisenWindow.myBoard.DemoRunning)
                 {
                     MyShisenWindow.myBoard.stopDemoTimer();
                     MyShisenWindow.EnableMenu();
