@@ -271,7 +271,7 @@ namespace ShisenCS
                 side5.Geometry = side5Plane;
 
 
-                SolidColorBrush disCursBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)255, (byte)0, (byte)255));
+                SolidColorBrush disCursBrush = new SolidColorBrush(Color.FromArgb(255, 255, 0, 255));
                 disCursBrush.Opacity = 0.4;
                 disCursMaterial = new DiffuseMaterial(disCursBrush);
                 disCurs.Material = disCursMaterial;
@@ -279,7 +279,7 @@ namespace ShisenCS
                 disCurs.Geometry = disCursPlane;
                 disCursModel.Children.Add(disCurs);
 
-                TranslateTransform3D cube1Location = new TranslateTransform3D(new Vector3D(0, 0, 0));
+                TranslateTransform3D cube1Location;
 
                 myCubes = new tileCube[nx * ny];
 
@@ -634,19 +634,19 @@ namespace ShisenCS
 
 
             // make a SolidColorBrush instead of a Texture Brush for Side 1
-            SolidColorBrush myYellowBrush = new SolidColorBrush(Color.FromArgb((byte)255, 255, 255, 0));
+            SolidColorBrush myYellowBrush = new SolidColorBrush(Color.FromArgb(255, 255, 255, 0));
             myYellowBrush.Opacity = 1;
             DiffuseMaterial myYellowMaterial = new DiffuseMaterial(myYellowBrush);
 
-            SolidColorBrush myBrightOrangeBrush = new SolidColorBrush(Color.FromArgb((byte)255, 255, 127, 0));
+            SolidColorBrush myBrightOrangeBrush = new SolidColorBrush(Color.FromArgb(255, 255, 127, 0));
             myBrightOrangeBrush.Opacity = 1;
 
             // Tile set 0 always uses the built-in side colours; other built-in sets read theirs
             // from the tile set tables.
             if (tsOrdinal == 0)
             {
-                myLeftBrush = new SolidColorBrush(Color.FromArgb(255, (byte)216, (byte)188, (byte)148));
-                myBottomBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)206, (byte)173, (byte)123));
+                myLeftBrush = new SolidColorBrush(Color.FromArgb(255, 216, 188, 148));
+                myBottomBrush = new SolidColorBrush(Color.FromArgb(255, 206, 173, 123));
             }
             else if (MyShisenWindow.tsON)
             {
@@ -659,35 +659,35 @@ namespace ShisenCS
                 }
                 else
                 {
-                    // get data from .INI file instead
+                    // get data from SHISENTS.LST instead
                     int RightColor = ManageTilesetDlg.GetExternalTSdata(tsOrdinal - MyShisenWindow.numberOfBitmaps).RightColor;
-                    myLeftBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)(RightColor >> 16), (byte)(RightColor >> 8), (byte)RightColor));
+                    myLeftBrush = new SolidColorBrush(Color.FromArgb(255, (byte)(RightColor >> 16), (byte)(RightColor >> 8), (byte)RightColor));
                     myBottomBrush = myLeftBrush;
                 }
             }
             else
             {
                 tsOrdinal = 0;
-                myLeftBrush = new SolidColorBrush(Color.FromArgb(255, (byte)216, (byte)188, (byte)148));
-                myBottomBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)206, (byte)173, (byte)123));
+                myLeftBrush = new SolidColorBrush(Color.FromArgb(255, 216, 188, 148));
+                myBottomBrush = new SolidColorBrush(Color.FromArgb(255, 206, 173, 123));
             }
 
             // material for Side 6
             DiffuseMaterial myPeachMaterial = new DiffuseMaterial(myLeftBrush);
 
-            SolidColorBrush myRedBrush = new SolidColorBrush(Color.FromArgb((byte)255, 255, 0, 0));
+            SolidColorBrush myRedBrush = new SolidColorBrush(Color.FromArgb(255, 255, 0, 0));
             myRedBrush.Opacity = 1;
 
             // make a SolidColorBrush instead of a Texture Brush for Side 3
             DiffuseMaterial myOrangeMaterial = new DiffuseMaterial(myBottomBrush);
 
-            SolidColorBrush myTurquoiseBrush = new SolidColorBrush(Color.FromArgb((byte)255, 0, 174, 239));
+            SolidColorBrush myTurquoiseBrush = new SolidColorBrush(Color.FromArgb(255, 0, 174, 239));
             myTurquoiseBrush.Opacity = 1;
 
             // make a SolidColorBrush instead of a Texture Brush for Side 4
             DiffuseMaterial myTurquoiseMaterial = new DiffuseMaterial(myBottomBrush);
 
-            SolidColorBrush myBlueBrush = new SolidColorBrush(Color.FromArgb((byte)255, 0, 0, 255));
+            SolidColorBrush myBlueBrush = new SolidColorBrush(Color.FromArgb(255, 0, 0, 255));
             myBlueBrush.Opacity = 1;
 
             // make a SolidColorBrush instead of a Texture Brush for Side 5
@@ -720,11 +720,9 @@ namespace ShisenCS
             // Perform the hit test on the viewport provided
             PointHitTestParameters ptParams = new PointHitTestParameters(pt);
             RayHitTestParameters rayParams = new RayHitTestParameters(p3d, v3d);
-            // Buttons are compared by their state name, so "Pressed" must match
-            // MouseButtonState.Pressed exactly.
-            if (args.LeftButton.ToString() == "Pressed")
+            if (args.LeftButton == MouseButtonState.Pressed)
                 VisualTreeHelper.HitTest(myViewport, null, new HitTestResultCallback(HTResult), ptParams);
-            if (args.RightButton.ToString() == "Pressed")
+            if (args.RightButton == MouseButtonState.Pressed)
                 VisualTreeHelper.HitTest(myViewport, null, new HitTestResultCallback(RightHTResult), ptParams);
         }
 
@@ -826,10 +824,7 @@ namespace ShisenCS
 
             if (Properties.Settings.Default.suppress3D)
             {
-                TranslateTransform3D zLocation;
-
-                zLocation = new TranslateTransform3D();
-                zLocation = tilePos(tileNumber);
+                TranslateTransform3D zLocation = tilePos(tileNumber);
                 zLocation.OffsetZ = MyShisenWindow.myBoard.TOONEAR;
                 cube1TransformGroup = new Transform3DGroup();
                 cube1TransformGroup.Children.Add(zLocation);
@@ -869,14 +864,14 @@ namespace ShisenCS
         {
             // Column 0 sits at -(nx - 1) * x and each column adds 2x plus a 1/80 gap. Example: nx
             // = 18, x = 0.310 gives column 0 at -5.27 and a step of 0.623875.
-            return -(nx * x) + x + (double)(col) * (2 * x + x / 80);
+            return -(nx * x) + x + col * (2 * x + x / 80);
         }
 
         private double offsetY(int col, int row)
         {
             // Row 0 is at the top, (ny + 1) * y, and rows go downward by 2y plus a 1/80 gap.
             // Example: ny = 8, y = 0.434 gives row 0 at 3.906 and a step of 0.87343.
-            return (ny * y) + y - (double)(row) * (2 * y + y / 80);
+            return (ny * y) + y - row * (2 * y + y / 80);
         }
 
         private TranslateTransform3D tilePos(int col, int row)
@@ -919,7 +914,7 @@ namespace ShisenCS
         {
 
             DiffuseMaterial cube1Material = new DiffuseMaterial(brush[myCubes[tn].tile - 1]);
-            cube1Material.AmbientColor = Color.FromArgb((byte)255, 0, 255, 0);
+            cube1Material.AmbientColor = Color.FromArgb(255, 0, 255, 0);
             myCubes[tn].side2.Material = cube1Material;
 
             if (myTimerCtr >= nx * ny - 1)
@@ -961,7 +956,7 @@ namespace ShisenCS
             if (tn >= myCubes.Length)
                 return;
             DiffuseMaterial cube1Material = new DiffuseMaterial(brush[myCubes[tn].tile - 1]);
-            cube1Material.AmbientColor = Color.FromArgb((byte)255, 255, 255, 255);
+            cube1Material.AmbientColor = Color.FromArgb(255, 255, 255, 255);
             myCubes[tn].side2.Material = cube1Material;
         }
 
@@ -1037,8 +1032,8 @@ namespace ShisenCS
             if (tilesetOrdinal == 0)
             {
                 // original (default)
-                    myLeftBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)216, (byte)188, (byte)148));
-                    myBottomBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)206, (byte)173, (byte)123));
+                    myLeftBrush = new SolidColorBrush(Color.FromArgb(255, 216, 188, 148));
+                    myBottomBrush = new SolidColorBrush(Color.FromArgb(255, 206, 173, 123));
                     resourceBitmap = Properties.Resources.B18_256W;
                     tileWidth = 48;
                     tileHeight = 60;
@@ -1058,7 +1053,7 @@ namespace ShisenCS
                     if (MyShisenWindow.externalTSCount() != 0)
                     {
                         // external tileset
-                        // get data from .INI file instead
+                        // get data from SHISENTS.LST instead
                         MyShisenWindow.externalTileSet = ManageTilesetDlg.GetExternalTSdata(tilesetOrdinal - MyShisenWindow.numberOfBitmaps);
                         tileHeight = MyShisenWindow.externalTileSet.TileHeight;
                         tileWidth = MyShisenWindow.externalTileSet.TileWidth;
@@ -1067,7 +1062,7 @@ namespace ShisenCS
                         byte Red = Convert.ToByte((MyShisenWindow.externalTileSet.RightColor & 0xFF0000) >> 16);
                         byte Green = Convert.ToByte((MyShisenWindow.externalTileSet.RightColor & 0xFF00) >> 8);
                         byte Blue = Convert.ToByte(MyShisenWindow.externalTileSet.RightColor & 0xFF);
-                        myLeftBrush = new SolidColorBrush(Color.FromArgb((byte)255, Red, Green, Blue));
+                        myLeftBrush = new SolidColorBrush(Color.FromArgb(255, Red, Green, Blue));
                         myBottomBrush = myLeftBrush;
                         string strTileSetFilename = MyShisenWindow.externalTileSet.FileName;
                         System.Drawing.Image temptilesetimage = System.Drawing.Image.FromFile(strTileSetFilename);
@@ -1077,8 +1072,8 @@ namespace ShisenCS
                     else
                     {
                         tilesetOrdinal = 0;
-                        myLeftBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)216, (byte)188, (byte)148));
-                        myBottomBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)206, (byte)173, (byte)123));
+                        myLeftBrush = new SolidColorBrush(Color.FromArgb(255, 216, 188, 148));
+                        myBottomBrush = new SolidColorBrush(Color.FromArgb(255, 206, 173, 123));
                         resourceBitmap = Properties.Resources.B18_256W;
                         tileWidth = 48;
                         tileHeight = 60;
@@ -1088,14 +1083,14 @@ namespace ShisenCS
             else if (MyShisenWindow.externalTSCount() != 0)
             {
                 // external tileset
-                // get data from .INI file instead
+                // get data from SHISENTS.LST instead
                 MyShisenWindow.externalTileSet = ManageTilesetDlg.GetExternalTSdata(tilesetOrdinal);
                 tileHeight = MyShisenWindow.externalTileSet.TileHeight;
                 tileWidth = MyShisenWindow.externalTileSet.TileWidth;
                 byte Red = Convert.ToByte((MyShisenWindow.externalTileSet.RightColor & 0xFF0000) >> 16);
                 byte Green = Convert.ToByte((MyShisenWindow.externalTileSet.RightColor & 0xFF00) >> 8);
                 byte Blue = Convert.ToByte(MyShisenWindow.externalTileSet.RightColor & 0xFF);
-                myLeftBrush = new SolidColorBrush(Color.FromArgb((byte)255, Red, Green, Blue));
+                myLeftBrush = new SolidColorBrush(Color.FromArgb(255, Red, Green, Blue));
                 myBottomBrush = myLeftBrush;
                 string strTileSetFilename = MyShisenWindow.externalTileSet.FileName;
                 System.Drawing.Image temptilesetimage = System.Drawing.Image.FromFile(strTileSetFilename);
@@ -1105,8 +1100,8 @@ namespace ShisenCS
             else
             {
                 tilesetOrdinal = 0;
-                myLeftBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)216, (byte)188, (byte)148));
-                myBottomBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)206, (byte)173, (byte)123));
+                myLeftBrush = new SolidColorBrush(Color.FromArgb(255, 216, 188, 148));
+                myBottomBrush = new SolidColorBrush(Color.FromArgb(255, 206, 173, 123));
                 resourceBitmap = Properties.Resources.B18_256W;
                 tileWidth = 48;
                 tileHeight = 60;
@@ -1192,7 +1187,7 @@ namespace ShisenCS
 
             // fix cursor
             disCursModel.Children.Remove(disCurs);
-            SolidColorBrush disCursBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)255, (byte)0, (byte)255));
+            SolidColorBrush disCursBrush = new SolidColorBrush(Color.FromArgb(255, 255, 0, 255));
             disCursBrush.Opacity = 0.4;
             disCursMaterial = new DiffuseMaterial(disCursBrush);
             disCurs.Material = disCursMaterial;
@@ -1216,8 +1211,7 @@ namespace ShisenCS
                 myCubes[i].group.Children.Remove(myCubes[i].side2);
                 myCubes[i].group.Children.Add(myCubes[i].side2);
 
-                TranslateTransform3D cube1Location = new TranslateTransform3D(new Vector3D(0, 0, 0));
-                cube1Location = tilePos(i);
+                TranslateTransform3D cube1Location = tilePos(i);
                 cube1TransformGroup = new Transform3DGroup();
                 cube1TransformGroup.Children.Add(cube1Location);
                 myCubes[i].group.Transform = cube1TransformGroup;
@@ -1290,10 +1284,7 @@ namespace ShisenCS
         {
             if (Properties.Settings.Default.suppress3D)
             {
-                TranslateTransform3D zLocation;
-
-                zLocation = new TranslateTransform3D();
-                zLocation = tilePos(Ordinal);
+                TranslateTransform3D zLocation = tilePos(Ordinal);
                 zLocation.OffsetZ = MyShisenWindow.myBoard.TOONEAR;
                 cube1TransformGroup = new Transform3DGroup();
                 cube1TransformGroup.Children.Add(zLocation);
@@ -1355,13 +1346,13 @@ namespace ShisenCS
             fourthPoint3D.Z = z * 1.30;
 
             // make a SolidColorBrush instead of a Texture Brush
-            SolidColorBrush myRedBrush = new SolidColorBrush(Color.FromArgb((byte)255, 255, 0, 0));
+            SolidColorBrush myRedBrush = new SolidColorBrush(Color.FromArgb(255, 255, 0, 0));
 
             if (Properties.Settings.Default.animatedLinks)
             {
                 ColorAnimation colorAnimation = new ColorAnimation();
                 colorAnimation.From = Colors.Yellow;
-                colorAnimation.To = Color.FromArgb((byte)255, 255, 0, 0);
+                colorAnimation.To = Color.FromArgb(255, 255, 0, 0);
                 colorAnimation.Duration = new Duration(
            TimeSpan.FromMilliseconds(MyShisenWindow.myBoard.getDelay() / 2));
                 colorAnimation.AutoReverse = true;
@@ -1542,8 +1533,6 @@ namespace ShisenCS
 
 
 
-            TranslateTransform3D zLocation = new TranslateTransform3D(new Vector3D(0, 0,0));
-
             // make a SolidColorBrush instead of a Texture Brush
             SolidColorBrush myRedBrush = new SolidColorBrush(Color.FromArgb(A, R, G, B));
 
@@ -1713,7 +1702,7 @@ namespace ShisenCS
 
             // Goes through MyShisenWindow.myTile rather than this instance, so that field must
             // already point to the active Tile.
-            zLocation = MyShisenWindow.myTile.tilePos(ordinal);
+            TranslateTransform3D zLocation = MyShisenWindow.myTile.tilePos(ordinal);
             allMarkerGroup.Transform = zLocation;
 
             return allMarkerGroup;
@@ -1725,8 +1714,7 @@ namespace ShisenCS
         /// </summary>
         public void setTile(int position, int ordinal, double z)
         {
-            TranslateTransform3D zLocation = new TranslateTransform3D();
-            zLocation = tilePos(position);
+            TranslateTransform3D zLocation = tilePos(position);
             zLocation.OffsetZ = z;
             cube1TransformGroup = new Transform3DGroup();
             cube1TransformGroup.Children.Add(zLocation);
@@ -1739,10 +1727,7 @@ namespace ShisenCS
 
             if (Properties.Settings.Default.suppress3D)
             {
-                TranslateTransform3D zLocation;
-
-                zLocation = new TranslateTransform3D();
-                zLocation = tilePos(myCubes[ordinal].placement);
+                TranslateTransform3D zLocation = tilePos(myCubes[ordinal].placement);
                 zLocation.OffsetZ = 0;
                 cube1TransformGroup = new Transform3DGroup();
                 cube1TransformGroup.Children.Add(zLocation);
@@ -1859,8 +1844,7 @@ namespace ShisenCS
 
             for (int j = 0; j < siz; j++)
             {
-                TranslateTransform3D zLocation = new TranslateTransform3D();
-                zLocation = tilePos(myCubes[j].placement);
+                TranslateTransform3D zLocation = tilePos(myCubes[j].placement);
                 // Saved depths restore removed tiles to their off-board Z, which keeps them
                 // unclickable.
                 zLocation.OffsetZ = MyShisenWindow.myBoard.loadedZorderForCubes[j];
@@ -1884,7 +1868,7 @@ namespace ShisenCS
             disCursX = newX;
             disCursY = newY;
 
-            SolidColorBrush disCursBrush = new SolidColorBrush(Color.FromArgb((byte)255, (byte)255, (byte)0, (byte)255));
+            SolidColorBrush disCursBrush = new SolidColorBrush(Color.FromArgb(255, 255, 0, 255));
             disCursBrush.Opacity = 0.4;
             disCursModel.Children.Remove(disCurs);
             disCursMaterial = new DiffuseMaterial(disCursBrush);
@@ -2221,8 +2205,7 @@ namespace ShisenCS
         {
             int ordinal = disCursY * MyShisenWindow.myBoard.x_tiles() + disCursX;
 
-            TranslateTransform3D zLocation = new TranslateTransform3D();
-            zLocation = tilePos(ordinal);
+            TranslateTransform3D zLocation = tilePos(ordinal);
             Transform3DGroup tg;
             double zz;
             if (show)
@@ -2269,10 +2252,9 @@ namespace ShisenCS
         {
             for (int i = 0; i < MyShisenWindow.myBoard.x_tiles() * MyShisenWindow.myBoard.y_tiles(); i++)
             {
-                double initZorder = 0;
                 // Depends on hideTiles or a load having filled loadedZorderForCubes for every
                 // tile.
-                initZorder = MyShisenWindow.myBoard.loadedZorderForCubes[i];
+                double initZorder = MyShisenWindow.myBoard.loadedZorderForCubes[i];
                 TranslateTransform3D cube1Location = new TranslateTransform3D(new Vector3D(myCubes[i].group.Transform.Value.OffsetX,
                    myCubes[i].group.Transform.Value.OffsetY, initZorder));
                 myCubes[i].group.Transform = cube1Location;
