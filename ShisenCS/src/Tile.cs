@@ -638,9 +638,6 @@ namespace ShisenCS
             myYellowBrush.Opacity = 1;
             DiffuseMaterial myYellowMaterial = new DiffuseMaterial(myYellowBrush);
 
-            SolidColorBrush myBrightOrangeBrush = new SolidColorBrush(Color.FromArgb(255, 255, 127, 0));
-            myBrightOrangeBrush.Opacity = 1;
-
             // Tile set 0 always uses the built-in side colours; other built-in sets read theirs
             // from the tile set tables.
             if (tsOrdinal == 0)
@@ -673,34 +670,25 @@ namespace ShisenCS
             }
 
             // material for Side 6
-            DiffuseMaterial myPeachMaterial = new DiffuseMaterial(myLeftBrush);
-
-            SolidColorBrush myRedBrush = new SolidColorBrush(Color.FromArgb(255, 255, 0, 0));
-            myRedBrush.Opacity = 1;
+            DiffuseMaterial leftMaterial = new DiffuseMaterial(myLeftBrush);
 
             // make a SolidColorBrush instead of a Texture Brush for Side 3
-            DiffuseMaterial myOrangeMaterial = new DiffuseMaterial(myBottomBrush);
-
-            SolidColorBrush myTurquoiseBrush = new SolidColorBrush(Color.FromArgb(255, 0, 174, 239));
-            myTurquoiseBrush.Opacity = 1;
+            DiffuseMaterial bottomMaterial = new DiffuseMaterial(myBottomBrush);
 
             // make a SolidColorBrush instead of a Texture Brush for Side 4
-            DiffuseMaterial myTurquoiseMaterial = new DiffuseMaterial(myBottomBrush);
-
-            SolidColorBrush myBlueBrush = new SolidColorBrush(Color.FromArgb(255, 0, 0, 255));
-            myBlueBrush.Opacity = 1;
+            DiffuseMaterial rightMaterial = new DiffuseMaterial(myBottomBrush);
 
             // make a SolidColorBrush instead of a Texture Brush for Side 5
-            DiffuseMaterial myBlueMaterial = new DiffuseMaterial(myLeftBrush);
+            DiffuseMaterial topMaterial = new DiffuseMaterial(myLeftBrush);
 
 
             // set the materials for the 6 sides
             side2.Material = side2Material;
-            side6.Material = myPeachMaterial;
+            side6.Material = leftMaterial;
             side1.Material = myYellowMaterial;
-            side3.Material = myOrangeMaterial;
-            side4.Material = myTurquoiseMaterial;
-            side5.Material = myBlueMaterial;
+            side3.Material = bottomMaterial;
+            side4.Material = rightMaterial;
+            side5.Material = topMaterial;
         }
 
 
@@ -1154,9 +1142,9 @@ namespace ShisenCS
         {
             createBrush(Ordinal);
 
-            DiffuseMaterial myPeachMaterial = new DiffuseMaterial(myLeftBrush);
+            DiffuseMaterial leftMaterial = new DiffuseMaterial(myLeftBrush);
 
-            DiffuseMaterial myOrangeMaterial = new DiffuseMaterial(myBottomBrush);
+            DiffuseMaterial bottomMaterial = new DiffuseMaterial(myBottomBrush);
 
             // Reapplies the new brushes to every cube; removing and re-adding each face makes the
             // scene pick up the new material.
@@ -1167,10 +1155,10 @@ namespace ShisenCS
                 myCubes[i].group.Children.Add(myCubes[i].side2);
 
                 // set the materials for the 6 sides
-                myCubes[i].side3.Material = myOrangeMaterial;
-                myCubes[i].side4.Material = myOrangeMaterial;
-                myCubes[i].side5.Material = myPeachMaterial;
-                myCubes[i].side6.Material = myPeachMaterial;
+                myCubes[i].side3.Material = bottomMaterial;
+                myCubes[i].side4.Material = bottomMaterial;
+                myCubes[i].side5.Material = leftMaterial;
+                myCubes[i].side6.Material = leftMaterial;
 
                 myCubes[i].group.Children.Remove(myCubes[i].side3);
                 myCubes[i].group.Children.Add(myCubes[i].side3);
@@ -2046,32 +2034,24 @@ namespace ShisenCS
         /// </summary>
         private void disCursHome() // up and left
         {
-            bool a = true;
-            bool b = true;
-            if (disCursX > 0)
-                a = true;
-            else
-                a = false;
-            if (disCursY > 0)
-                b = true;
-            else
-                b = false;
+            bool canMoveX = disCursX > 0;
+            bool canMoveY = disCursY > 0;
 
-            if (b)
+            if (canMoveY)
             {
-                if (a)
+                if (canMoveX)
                 {
                     moveDisCurs(disCursX - 1, disCursY - 1, MyShisenWindow.myBoard.x_tiles());
                     return;
 
                 }
             }
-            if (b)
+            if (canMoveY)
             {
                 moveDisCurs(disCursX, disCursY - 1, MyShisenWindow.myBoard.x_tiles());
                 return;
             }
-            if (a)
+            if (canMoveX)
             {
                 moveDisCurs(disCursX - 1, disCursY, MyShisenWindow.myBoard.x_tiles());
                 return;
@@ -2086,32 +2066,24 @@ namespace ShisenCS
         /// </summary>
         private void disCursEnd() // down and left
         {
-            bool a = true;
-            bool b = true;
-            if (disCursX > 0)
-                a = true;
-            else
-                a = false;
-            if (disCursY < MyShisenWindow.myBoard.y_tiles() - 1)
-                b = true;
-            else
-                b = false;
+            bool canMoveX = disCursX > 0;
+            bool canMoveY = disCursY < MyShisenWindow.myBoard.y_tiles() - 1;
 
-            if (b)
+            if (canMoveY)
             {
-                if (a)
+                if (canMoveX)
                 {
                     moveDisCurs(disCursX - 1, disCursY + 1, MyShisenWindow.myBoard.x_tiles());
                     return;
 
                 }
             }
-            if (b)
+            if (canMoveY)
             {
                 moveDisCurs(disCursX, disCursY + 1, MyShisenWindow.myBoard.x_tiles());
                 return;
             }
-            if (a)
+            if (canMoveX)
             {
                 moveDisCurs(disCursX - 1, disCursY, MyShisenWindow.myBoard.x_tiles());
                 return;
@@ -2126,32 +2098,24 @@ namespace ShisenCS
         /// </summary>
         private void disCursPageUp() // up and right
         {
-            bool a = true;
-            bool b = true;
-            if (disCursX < MyShisenWindow.myBoard.x_tiles() - 1)
-                a = true;
-            else
-                a = false;
-            if (disCursY > 0)
-                b = true;
-            else
-                b = false;
+            bool canMoveX = disCursX < MyShisenWindow.myBoard.x_tiles() - 1;
+            bool canMoveY = disCursY > 0;
 
-            if (b)
+            if (canMoveY)
             {
-                if (a)
+                if (canMoveX)
                 {
                     moveDisCurs(disCursX + 1, disCursY - 1, MyShisenWindow.myBoard.x_tiles());
                     return;
 
                 }
             }
-            if (b)
+            if (canMoveY)
             {
                 moveDisCurs(disCursX, disCursY - 1, MyShisenWindow.myBoard.x_tiles());
                 return;
             }
-            if (a)
+            if (canMoveX)
             {
                 moveDisCurs(disCursX + 1, disCursY, MyShisenWindow.myBoard.x_tiles());
                 return;
@@ -2166,32 +2130,24 @@ namespace ShisenCS
         /// </summary>
         private void disCursNext() // down and right
         {
-            bool a = true;
-            bool b = true;
-            if (disCursX < MyShisenWindow.myBoard.x_tiles() - 1)
-                a = true;
-            else
-                a = false;
-            if (disCursY < MyShisenWindow.myBoard.y_tiles() - 1)
-                b = true;
-            else
-                b = false;
+            bool canMoveX = disCursX < MyShisenWindow.myBoard.x_tiles() - 1;
+            bool canMoveY = disCursY < MyShisenWindow.myBoard.y_tiles() - 1;
 
-            if (b)
+            if (canMoveY)
             {
-                if (a)
+                if (canMoveX)
                 {
                     moveDisCurs(disCursX + 1, disCursY + 1, MyShisenWindow.myBoard.x_tiles());
                     return;
 
                 }
             }
-            if (b)
+            if (canMoveY)
             {
                 moveDisCurs(disCursX, disCursY + 1, MyShisenWindow.myBoard.x_tiles());
                 return;
             }
-            if (a)
+            if (canMoveX)
             {
                 moveDisCurs(disCursX + 1, disCursY, MyShisenWindow.myBoard.x_tiles());
                 return;
